@@ -35,7 +35,6 @@ public class InterProcessThemeClient
         catch (NotImplementedException)
         { }
 
-        dbLocation = string.Empty;
         if (!string.IsNullOrWhiteSpace(dbLocation))
         {
             dbLocation = "_" + dbLocation.Trim();
