@@ -228,9 +228,7 @@ namespace HtmlEditorControl
 			if (string.IsNullOrEmpty(str))
 				return str;
 
-			// CR is first turned into LF, so "\r\n" becomes "\n\n"; for existing CRLF pairs this
-			// would double the break before the last Replace.
-			return str.Replace('\r', '\n').Replace("\r\n", "\n").Replace("\n", "\r\n");
+			return str.Replace("\r\n", "\n").Replace('\r', '\n').Replace("\n", "\r\n");
 		}
 
 		public static string HtmlEscapePlain(string str)
@@ -885,7 +883,7 @@ namespace HtmlEditorControl
 										SetFont(textFormatInfo.FontStyle.Name);
 										// The size is rounded to one decimal place, e.g. 10.666
 										// becomes 10.7.
-										SetFontSize( (MathF.Round(textFormatInfo.FontStyle.RealSize * 10)) / 10, textFormatInfo.FontStyle.RealSizeUnit);
+										SetFontSize( ((float)Math.Round(textFormatInfo.FontStyle.RealSize * 10)) / 10, textFormatInfo.FontStyle.RealSizeUnit);
 
 										if (!textFormatInfo.TextColor.IsEmpty)
 											SetFontColor(textFormatInfo.TextColor);
@@ -2163,7 +2161,7 @@ namespace HtmlEditorControl
 								table.cellPadding = ""{4}"";
 								table.cellSpacing = ""{5}"";
 								table.title = ""{6}"";
-								table.summary = "" {7}""
+								table.summary = ""{7}""
 								{8}
 								{9}",
                                 tableProp.BorderSize,
