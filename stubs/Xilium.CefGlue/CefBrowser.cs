@@ -54,7 +54,7 @@ namespace Xilium.CefGlue
 			else if (method == "Runtime.bindingCalled" && bindings.TryGetValue((string)parameters["name"], out var binding))
 				CefRuntime.Render(() => binding(CefRuntime.Parse((string)parameters["payload"]).Select(t => new CefV8Value(t)).ToArray()));
 			else
-				Control.OnEvent(method, parameters);
+				Control.OnEvent(this, method, parameters);
 		}
 	}
 

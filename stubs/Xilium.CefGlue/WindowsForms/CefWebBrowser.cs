@@ -110,12 +110,13 @@ namespace Xilium.CefGlue.WindowsForms
 			SetMetrics(Browser);
 		}
 
-		internal void OnEvent(string method, JObject parameters)
+		internal void OnEvent(CefBrowser browser, string method, JObject parameters)
 		{
-			var frame = Browser?.GetMainFrame();
-			if (method == "Page.frameStartedLoading" && (string)parameters["frameId"] == Browser?.TargetId)
+			// Events can arrive before Browser is set on the UI thread.
+			var frame = browser.GetMainFrame();
+			if (method == "Page.frameStartedLoading" && (string)parameters["frameId"] == browser.TargetId)
 				Ui(() => LoadStarted?.Invoke(this, new LoadStartEventArgs(frame)));
-			else if (method == "Page.frameStoppedLoading" && (string)parameters["frameId"] == Browser?.TargetId)
+			else if (method == "Page.frameStoppedLoading" && (string)parameters["frameId"] == browser.TargetId)
 				Ui(() =>
 				{
 					LoadEnd?.Invoke(this, new LoadEndEventArgs(frame));
@@ -123,7 +124,7 @@ namespace Xilium.CefGlue.WindowsForms
 				});
 			else if (method == "Page.screencastFrame")
 			{
-				Browser.Call("Page.screencastFrameAck", new { sessionId = (int)parameters["sessionId"] });
+				browser.Call("Page.screencastFrameAck", new { sessionId = (int)parameters["sessionId"] });
 				using (var image = Image.FromStream(new MemoryStream(Convert.FromBase64String((string)parameters["data"]))))
 				{
 					var bitmap = new Bitmap(image);
@@ -142,7 +143,7 @@ namespace Xilium.CefGlue.WindowsForms
 				Ui(() =>
 				{
 					var position = PointToClient(MousePosition);
-					Browser.Call("Input.dispatchDragEvent", new { type = "dragCancel", x = position.X, y = position.Y, data = parameters["data"] });
+					browser.Call("Input.dispatchDragEvent", new { type = "dragCancel", x = position.X, y = position.Y, data = parameters["data"] });
 					Mouse("mouseReleased", new MouseEventArgs(MouseButtons.Left, 1, position.X, position.Y, 0));
 					OnStartDragging(item("text/html"), item("text/plain"));
 				});
