@@ -138,7 +138,13 @@ namespace MailClient.Tests
 			Assert.True(condition(), because);
 		}
 
-		public void HtmlBecomes(string expected) => Until(() => Html() == expected, "expected " + expected + " but was " + Html());
+		public void HtmlBecomes(string expected)
+		{
+			string html = null;
+			for (int i = 0; i < 200 && (html = Html()) != expected; i++)
+				Thread.Sleep(50);
+			Assert.Equal(expected, html);
+		}
 
 		/// <summary>
 		/// Waits for an open form of type T (a dialog or message box that a job opened) whose caption fits.

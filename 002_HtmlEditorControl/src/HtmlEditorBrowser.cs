@@ -741,7 +741,7 @@ namespace HtmlEditorControl
 
 		private void execCommand(string command)
 		{
-			var javaScript = "document.execCommand(\"" + command + "\", false, null)";
+			var javaScript = "document.execCommand(\"" + command + "\", false)";
 
 			ExecuteJavaScript(javaScript);
 		}

@@ -115,11 +115,11 @@ function countCommands(cmd)
 	return 0;
 }
 
-// Strips the characters of chars from both ends of str.
+// Strips the characters of chars from both ends of str; a font list's first name keeps its quotes as ' (the C# strips them).
 function trim(str, chars)
 {
 	chars = '[' + chars.replace(/[\]\\^-]/g, '\\$&') + ']+';
-	return (str || '').replace(new RegExp('^' + chars + '|' + chars + '$', 'g'), '');
+	return (str || '').replace(/^"([^"]*)",/, "'$1',").replace(new RegExp('^' + chars + '|' + chars + '$', 'g'), '');
 }
 
 function listAt()

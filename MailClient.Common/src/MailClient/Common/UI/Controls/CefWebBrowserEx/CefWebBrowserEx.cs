@@ -214,7 +214,8 @@ namespace MailClient.Common.UI.Controls.CefWebBrowserEx
 
 		private void ExecCommand(string command, string value)
 		{
-			ExecuteJavaScript("document.execCommand('" + command + "', false, " + Quote(value) + ");");
+			// Without a selection (as after SetCaretOnStart) the caret goes to the start of the body.
+			ExecuteJavaScript("if (!getSelection().rangeCount) getSelection().collapse(document.body, 0); document.execCommand('" + command + "', false, " + Quote(value) + ");");
 			OnDocumentChange(new DocumentChangeEventArgs(DocumentChangeType.Edited, Browser?.GetMainFrame()));
 		}
 
