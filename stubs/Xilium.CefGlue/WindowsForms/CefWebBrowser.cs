@@ -112,11 +112,13 @@ namespace Xilium.CefGlue.WindowsForms
 
 		internal void OnEvent(CefBrowser browser, string method, JObject parameters)
 		{
-			// Events can arrive before Browser is set on the UI thread.
+			// Events can arrive before Browser is set on the UI thread; load events before then are those of the blank
+			// page that the target starts with, not of a load of the control's.
 			var frame = browser.GetMainFrame();
-			if (method == "Page.frameStartedLoading" && (string)parameters["frameId"] == browser.TargetId)
+			var mainFrameLoad = Browser == browser && (string)parameters["frameId"] == browser.TargetId;
+			if (method == "Page.frameStartedLoading" && mainFrameLoad)
 				Ui(() => LoadStarted?.Invoke(this, new LoadStartEventArgs(frame)));
-			else if (method == "Page.frameStoppedLoading" && (string)parameters["frameId"] == browser.TargetId)
+			else if (method == "Page.frameStoppedLoading" && mainFrameLoad)
 				Ui(() =>
 				{
 					LoadEnd?.Invoke(this, new LoadEndEventArgs(frame));
