@@ -20,8 +20,6 @@ namespace MailClient.Tests
 			f = fixture;
 		}
 
-		string Sel() => f.Eval("getSelection().toString()").GetString(0);
-
 		// Closes the message box with the caption; its text.
 		string Box(string caption)
 		{
@@ -37,10 +35,10 @@ namespace MailClient.Tests
 		{
 			f.Set("<p>a 'q\"\\&lt;, x 'Q\"\\&lt;</p>", "a", true);
 			f.Ui(() => f.Editor.FindNext("'q\"\\<", true));
-			EditorFixture.Until(() => Sel() == "'q\"\\<");
+			EditorFixture.Until(() => f.Selection() == "'q\"\\<");
 			f.Ui(() => f.Editor.FindNext("'q\"\\<", true));
 			Assert.Equal(R.NoMoreOccurrencesFound, Box(R.FindAndReplace3));
-			EditorFixture.Until(() => Sel() == "");
+			EditorFixture.Until(() => f.Selection() == "");
 			f.Ui(() => f.Editor.FindReplaceOne("'Q\"\\<", "1", false));
 			f.HtmlBecomes("<p>a 1, x 'Q\"\\&lt;</p>");
 			f.Ui(() => f.Editor.FindReplaceOne("z", "1", false));
@@ -61,7 +59,7 @@ namespace MailClient.Tests
 			f.SetField(d, "textFind", "a");
 			f.SetField(d, "textReplace", "c");
 			f.Click(d, "buttonFindNext");
-			EditorFixture.Until(() => Sel() == "a");
+			EditorFixture.Until(() => f.Selection() == "a");
 			f.Click(d, "buttonReplace");
 			f.HtmlBecomes("<p>c b a</p>");
 			f.Click(d, "buttonReplaceAll");
@@ -131,7 +129,7 @@ namespace MailClient.Tests
 			f.Ui(() => f.Editor.Redo());
 			f.HtmlBecomes("<p>a</p><hr><p>b</p>");
 			f.Ui(() => f.Editor.SelectAll());
-			EditorFixture.Until(() => Sel() == "a\n\nb");
+			EditorFixture.Until(() => f.Selection() == "a\n\nb");
 			f.Ui(() => f.Editor.InsertDateTime());
 			EditorFixture.Until(() => f.Html().StartsWith("<p>" + DateTime.Now.ToString("D")));
 		}

@@ -131,6 +131,8 @@ namespace MailClient.Tests
 			Assert.True(Eval(SelectScript + "testSelect('" + text.Replace("'", "\\'") + "', " + (collapse ? "true" : "false") + ");").GetBool(0));
 		}
 
+		public string Selection() => Eval("getSelection().toString()").GetString(0);
+
 		public static void Until(Func<bool> condition, string because = null)
 		{
 			for (int i = 0; i < 200 && !condition(); i++)

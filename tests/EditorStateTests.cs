@@ -42,12 +42,12 @@ namespace MailClient.Tests
 			f.HtmlBecomes(html);
 		}
 
-		private Point At(string text) => new Point((int)f.Eval(SpanOf(text) + "b.left+2").GetDouble(0), (int)f.Eval("b.top+b.height/2").GetDouble(0));
-
-		private static string SpanOf(string t) => "var w=document.createTreeWalker(document.body,4),n;while((n=w.nextNode())&&n.data.indexOf('" + t
-			+ "')<0);var r=document.createRange();r.setStart(n,n.data.indexOf('" + t + "'));r.setEnd(n,r.startOffset+1);var b=r.getBoundingClientRect();";
-
-		private string Sel() => f.Eval("getSelection().toString()").GetString(0);
+		private Point At(string text)
+		{
+			f.Select(text);
+			var r = f.Eval("var b = getSelection().getRangeAt(0).getBoundingClientRect(); b.left + 2", "b.top + b.height / 2");
+			return new Point((int)r.GetDouble(0), (int)r.GetDouble(1));
+		}
 
 		[Fact]
 		public void ModifiedAndSelectionChanged()
@@ -96,9 +96,10 @@ namespace MailClient.Tests
 		[Fact]
 		public void WordAt()
 		{
-			f.Set("<p>hello world</p>", "hello");
+			f.Set("<p>hello world</p>");
 			var p = At("orl");
-			Func<bool, bool, string> w = (move, sel) => f.Get<string>(d => f.Editor.GetWordAt(p, move, sel, false, x => d(x))) + Sel();
+			f.Select("hello");
+			Func<bool, bool, string> w = (move, sel) => f.Get<string>(d => f.Editor.GetWordAt(p, move, sel, false, x => d(x))) + f.Selection();
 			Assert.Equal("worldhello", w(false, false));
 			Assert.Equal("worldworld", w(false, true));
 			f.Select("hello");

@@ -6,6 +6,7 @@ using System.Linq;
 using System.Runtime.InteropServices;
 using System.Text;
 using System.Text.RegularExpressions;
+using MailClient.Utils.Text;
 using Xilium.CefGlue;
 using Xilium.CefGlue.WindowsForms;
 
@@ -296,15 +297,7 @@ namespace MailClient.Common.UI.Controls.CefWebBrowserEx
 		/// <summary>A JavaScript string literal of the value.</summary>
 		private static string Quote(string s)
 		{
-			var sb = new StringBuilder("\"");
-			foreach (var c in s ?? string.Empty)
-			{
-				if (c < ' ' || c == '"' || c == '\\' || c == '\'' || c == '<' || c == '>' || c == '&' || c == '\u2028' || c == '\u2029')
-					sb.Append("\\u").Append(((int)c).ToString("x4"));
-				else
-					sb.Append(c);
-			}
-			return sb.Append('"').ToString();
+			return "\"" + JsUtils.JavaScriptStringEncode(s) + "\"";
 		}
 
 		private static string QuoteAll(IEnumerable<string> values)
@@ -312,7 +305,8 @@ namespace MailClient.Common.UI.Controls.CefWebBrowserEx
 			return "[" + string.Join(", ", values.Select(Quote)) + "]";
 		}
 
-		private sealed class WebClient : CefWebClient
+		/// <summary>The browser client that hands the messages from the page to HandleProcessMessage.</summary>
+		public class WebClient : CefWebClient
 		{
 			private readonly CefWebBrowserEx owner;
 
