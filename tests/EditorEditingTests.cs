@@ -27,6 +27,8 @@ namespace MailClient.Tests
 			EditorFixture.Until(() => (b = f.Ui(() => Application.OpenForms.Cast<Form>().FirstOrDefault(x => x.Visible && x.Text == caption && !(x is FormBase)))) != null, "no box");
 			var t = f.Ui(() => (string)b.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(b));
 			f.Close(b, DialogResult.OK);
+			// Once the box is hidden, its ShowDialog has returned and the reset after it is queued.
+			EditorFixture.Until(() => f.Ui(() => !b.Visible));
 			return t;
 		}
 
