@@ -46,7 +46,7 @@ namespace MailClient.Tests
 		[Fact]
 		public void FindsAndCallsTheInstanceOfTheSameDatabase()
 		{
-			var db = Guid.NewGuid().ToString("N");
+			var db = "/home/ann/" + Guid.NewGuid().ToString("N") + ".db";
 			var editor = new ThemeEditor();
 			using (Serve(db, editor))
 			{

@@ -14,7 +14,7 @@ namespace JKang.IpcServiceFramework.NamedPipe
 		public NamedPipeIpcServiceClient(IIpcMessageSerializer serializer, IValueConverter converter, string pipeName)
 			: base(serializer, converter)
 		{
-			this.pipeName = pipeName;
+			this.pipeName = PlatformPipeName.Of(pipeName);
 		}
 
 		protected override Stream ConnectToServer(int timeoutMilliseconds)
@@ -39,6 +39,17 @@ namespace JKang.IpcServiceFramework.NamedPipe
 		}
 	}
 
+	internal static class PlatformPipeName
+	{
+		/// <summary>
+		/// Windows takes a path's separators in a pipe's name; elsewhere the name must be a file name, so they are replaced.
+		/// </summary>
+		public static string Of(string pipeName)
+		{
+			return Environment.OSVersion.Platform == PlatformID.Win32NT ? pipeName : pipeName.Replace(Path.DirectorySeparatorChar, '_');
+		}
+	}
+
 	/// <summary>
 	/// Serves an implementation of TInterface on a named pipe: each request calls the named method on the
 	/// service object and sends its value back.
@@ -53,7 +64,7 @@ namespace JKang.IpcServiceFramework.NamedPipe
 
 		public NamedPipeIpcServiceHost(string pipeName, TInterface service, IIpcMessageSerializer serializer, IValueConverter converter)
 		{
-			this.pipeName = pipeName;
+			this.pipeName = PlatformPipeName.Of(pipeName);
 			this.service = service;
 			this.serializer = serializer;
 			this.converter = converter;
