@@ -180,8 +180,10 @@ namespace Xilium.CefGlue.WindowsForms
 
 		private void Key(string type, KeyEventArgs e)
 		{
-			if (!e.Handled && keyNames.TryGetValue(e.KeyCode, out var name))
-				Browser?.Call("Input.dispatchKeyEvent", new { type, windowsVirtualKeyCode = e.KeyValue, key = name, code = name, modifiers = Modifiers(e.Modifiers) });
+			// Ctrl+letter keys that the control has not handled go to the page as well, as CEF's window hands them to Chromium.
+			var letter = e.Control && e.KeyCode >= Keys.A && e.KeyCode <= Keys.Z;
+			if (!e.Handled && (keyNames.TryGetValue(e.KeyCode, out var name) || letter))
+				Browser?.Call("Input.dispatchKeyEvent", new { type, windowsVirtualKeyCode = e.KeyValue, key = name ?? e.KeyCode.ToString().ToLower(), code = name ?? "Key" + e.KeyCode, modifiers = Modifiers(e.Modifiers) });
 		}
 
 		protected override void Dispose(bool disposing)
