@@ -81,7 +81,7 @@ namespace MailClient.Tests
 			f.Set("<p>ab</p>", "a", true);
 			f.Ui(() => f.Editor.Paste());
 			f.HtmlBecomes("<p>aone <b>two</b>b</p>");
-			f.Select("one");
+			f.Select("tw");
 			Assert.True(f.Ui(() =>
 			{
 				f.Editor.ReadOnly = true;
@@ -89,7 +89,7 @@ namespace MailClient.Tests
 				f.Editor.ReadOnly = false;
 				return r;
 			}));
-			EditorFixture.Until(() => f.Ui(() => Clipboard.GetText()) == "one");
+			EditorFixture.Until(() => f.Ui(() => ClipboardHelper.GetHtmlFromDataObject(Clipboard.GetDataObject())) == "<b>tw</b>");
 		}
 
 		[Theory]

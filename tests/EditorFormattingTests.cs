@@ -118,6 +118,10 @@ namespace MailClient.Tests
 			f.Ui(() => f.Editor.InsertUnorderedList("square"));
 			f.HtmlBecomes("one two");
 			Assert.Null(List());
+			f.Set("<ol><li>one</li><li>two</li><li>third item</li></ol>");
+			f.Eval("var l = document.querySelectorAll('li'); getSelection().setBaseAndExtent(l[0].firstChild, 0, l[2].firstChild, 5);");
+			f.Ui(() => f.Editor.InsertUnorderedList("square"));
+			f.HtmlBecomes("<ul type=\"square\"><li>one</li><li>two</li></ul><ul type=\"square\"><li>third item</li></ul>");
 			f.Set("<p>one</p>", "one");
 			f.Ui(f.Editor.Indent);
 			f.HtmlBecomes("<blockquote style=\"margin: 0 0 0 40px; border: none; padding: 0px;\"><p>one</p></blockquote>");
@@ -143,8 +147,8 @@ namespace MailClient.Tests
 		[Fact]
 		public void Direction()
 		{
-			f.Set("one two", "two");
-			f.Ui(f.Editor.FormatRtL);
+			f.Set("one two");
+			f.Ui(() => { f.Editor.SetCaretOnStart(); f.Editor.FormatRtL(); });
 			f.HtmlBecomes("<div dir=\"rtl\">one two</div>");
 			Assert.Equal(HtmlTextDirection.RightToLeft, Font().TextDirection);
 			f.Ui(f.Editor.FormatLtR);

@@ -1,7 +1,9 @@
 using System;
 using System.Drawing;
+using System.Threading;
 using System.Windows.Forms;
 using HtmlEditorControl;
+using MailClient.Common.UI.Controls.CefWebBrowserEx;
 using Xunit;
 
 namespace MailClient.Tests
@@ -64,6 +66,14 @@ namespace MailClient.Tests
 		{
 			var e = f.Open(x => x.Type("abc"));
 			EditorFixture.Until(() => f.Html(e) == "abc");
+			var loaded = new ManualResetEventSlim();
+			f.Ui(() =>
+			{
+				e.DocumentChange += (x, a) => { if (a.ChangeType == DocumentChangeType.Completed) loaded.Set(); };
+				e.Load("data:text/html,<p>two</p>");
+			});
+			Assert.True(loaded.Wait(30000));
+			Assert.Equal("<p>two</p>", f.Html(e));
 			f.Ui(() => e.FindForm().Close());
 		}
 
@@ -103,7 +113,7 @@ namespace MailClient.Tests
 			Assert.Equal("worldhello", w(false, false));
 			Assert.Equal("worldworld", w(false, true));
 			f.Select("hello");
-			Assert.Equal("worldworld", w(true, false));
+			Assert.Equal("world", w(true, false));
 		}
 
 		[Fact]
@@ -119,9 +129,9 @@ namespace MailClient.Tests
 		public void DropTextAndHtml()
 		{
 			f.Set("<p>one two</p>");
-			Drop(new DataObject(DataFormats.Text, "new "), "two");
-			f.HtmlBecomes("<p>one new two</p>");
 			Drop(new DataObject(DataFormats.Html, "Version:0.9\r\n<html><body><!--StartFragment--><b>x</b><!--EndFragment--></body></html>"), "ne");
+			f.HtmlBecomes("<p>o<b>x</b>ne two</p>");
+			Drop(new DataObject(DataFormats.Text, "new "), "two");
 			f.HtmlBecomes("<p>o<b>x</b>ne new two</p>");
 		}
 
@@ -138,8 +148,8 @@ namespace MailClient.Tests
 		[Fact]
 		public void ReadOnlyCopiesOnly()
 		{
-			f.Ui(() => f.Editor.ReadOnly = true);
 			f.Set("<p>one</p>", "one");
+			f.Ui(() => f.Editor.ReadOnly = true);
 			Assert.False(f.Eval("document.body.isContentEditable").GetBool(0));
 			Assert.False(f.Ui(() => f.Editor.Key(Keys.Control | Keys.B)));
 			f.Ui(() => Clipboard.Clear());
@@ -163,11 +173,13 @@ namespace MailClient.Tests
 		[Fact]
 		public void CapitalizeFirstLetter()
 		{
+			f.Set("<p>a</p>", "a");
 			f.Ui(() => f.Editor.CapitalizeFirstLetter = true);
-			f.Set("<p>a</p>", "a");
+			f.Html();
 			Type("hi. so", "<p>Hi. So</p>");
-			f.Ui(() => f.Editor.CapitalizeFirstLetter = false);
 			f.Set("<p>a</p>", "a");
+			f.Ui(() => f.Editor.CapitalizeFirstLetter = false);
+			f.Html();
 			Type("hi", "<p>hi</p>");
 		}
 

@@ -87,7 +87,13 @@ namespace HtmlEditorControl
 		public bool CapitalizeFirstLetter
 		{
 			get { return capitalizeFirstLetter; }
-			set { capitalizeFirstLetter = value; }
+			set
+			{
+				capitalizeFirstLetter = value;
+
+				if (Browser != null)
+					refreshKeyPressEvents();
+			}
 		}
 
 		[DefaultValue(true)]
@@ -110,7 +116,13 @@ namespace HtmlEditorControl
 		public bool ReadOnly
 		{
 			get { return readOnly; }
-			set { readOnly = value; }
+			set
+			{
+				readOnly = value;
+
+				if (Browser != null)
+					refreshContentEditable();
+			}
 		}
 
 		[DefaultValue(true)]
@@ -503,7 +515,7 @@ namespace HtmlEditorControl
 			if (range.startContainer.nodeType === Node.TEXT_NODE) {
 				if (" + moveCaret.ToJS() + @" && !exists) {
 					selection.removeAllRanges();
-					selection.addRange(range);
+					selection.addRange(range.cloneRange());
 				}
 				range.expand('word');
 				word = range.toString().trim();
@@ -1003,6 +1015,7 @@ namespace HtmlEditorControl
 					if (beforeLoadTextBuilder != null)
 					{
 						SetSelectedText(beforeLoadTextBuilder.ToString());
+						beforeLoadTextBuilder = null;
 					}
 				}
 				ResumeModifyEvents(e.Frame);
@@ -1374,7 +1387,7 @@ namespace HtmlEditorControl
 					StringBuilder sb = StringBuilderCache.Acquire();
 					bool unsupported = false;
 
-					sb.Append("var html, text, deleteSelected, x, y; ");
+					sb.Append("var html = null, text = null, deleteSelected = false, x = 0, y = 0; ");
 
 					// Bitmap data is used only on Mac; it is saved to a temporary file and
 					// inserted as an image.

@@ -110,11 +110,6 @@ function removeFormatting()
 	document.execCommand('removeFormat');
 }
 
-function countCommands(cmd)
-{
-	return 0;
-}
-
 // Strips the characters of chars from both ends of str; a font list's first name keeps its quotes as ' (the C# strips them).
 function trim(str, chars)
 {
@@ -139,10 +134,16 @@ function setList(tag, type)
 	}
 	if (l && l.tagName == tag)
 	{
-		if (type)
-			l.setAttribute('type', type);
-		else
-			l.removeAttribute('type');
+		// Chromium may split the list: each list of the tag that the selection touches gets the type.
+		document.body.querySelectorAll(tag).forEach(function (x)
+		{
+			if (!selRange().intersectsNode(x))
+				return;
+			if (type)
+				x.setAttribute('type', type);
+			else
+				x.removeAttribute('type');
+		});
 		changed();
 	}
 }
@@ -189,6 +190,8 @@ function selBlocks()
 
 function setDir(d)
 {
+	if (!selection.rangeCount)
+		selection.collapse(document.body, 0);
 	if (selBlocks().has(document.body))
 		document.execCommand('formatBlock', false, 'div');
 	selBlocks().forEach(function (b) { b.dir = d; });

@@ -36,8 +36,12 @@ namespace MailClient.Common.UI.Controls.CefWebBrowserEx
 	/// <summary>A browser control for editing: script evaluation with results, page-to-host messages, document change events.</summary>
 	public class CefWebBrowserEx : CefWebBrowser
 	{
-		// The contents of the selection, cloned into a detached div.
-		private const string SelectionDiv = "(function() { var s = window.getSelection(), d = document.createElement('div'); for (var i = 0; i < s.rangeCount; i++) d.appendChild(s.getRangeAt(i).cloneContents()); return d; })()";
+		// The contents of the selection, cloned into a detached div, inside shallow copies of the range's inline ancestors up
+		// to its block (as Chromium's own copy keeps the formatting that encloses the selection).
+		private const string SelectionDiv = "(function() { var s = window.getSelection(), d = document.createElement('div'); for (var i = 0; i < s.rangeCount; i++) { "
+			+ "var r = s.getRangeAt(i), c = r.cloneContents(), e = r.commonAncestorContainer; "
+			+ "for (e = e.nodeType == 1 ? e : e.parentElement; e && e != document.body && /^inline/.test(getComputedStyle(e).display); e = e.parentElement) { var w = e.cloneNode(false); w.appendChild(c); c = w; } "
+			+ "d.appendChild(c); } return d; })()";
 		private const string SelectionText = "window.getSelection().toString()";
 
 		private readonly Dictionary<int, Action<CefProcessMessage>> evaluateCallbacks = new Dictionary<int, Action<CefProcessMessage>>();
