@@ -135,9 +135,10 @@ function setList(tag, type)
 	if (l && l.tagName == tag)
 	{
 		// Chromium may split the list: each list of the tag that the selection touches gets the type.
+		var r = selRange();
 		document.body.querySelectorAll(tag).forEach(function (x)
 		{
-			if (!selRange().intersectsNode(x))
+			if (!r.intersectsNode(x))
 				return;
 			if (type)
 				x.setAttribute('type', type);
