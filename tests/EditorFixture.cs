@@ -86,16 +86,12 @@ namespace MailClient.Tests
 		/// </summary>
 		public TestEditor Open(Action<TestEditor> beforeLoad = null)
 		{
-			var completed = new ManualResetEventSlim();
+			ManualResetEventSlim completed = null;
 			var editor = Ui(() =>
 			{
 				var form = new Form { Width = 800, Height = 600 };
 				var created = new TestEditor { Dock = DockStyle.Fill };
-				created.DocumentChange += (s, e) =>
-				{
-					if (e.ChangeType == DocumentChangeType.Completed)
-						completed.Set();
-				};
+				completed = Completed(created);
 				form.Controls.Add(created);
 				beforeLoad?.Invoke(created);
 				form.Show();
@@ -103,6 +99,20 @@ namespace MailClient.Tests
 			});
 			Assert.True(completed.Wait(30000));
 			return editor;
+		}
+
+		/// <summary>
+		/// Set once the editor's next page has loaded completely.
+		/// </summary>
+		public static ManualResetEventSlim Completed(TestEditor editor)
+		{
+			var completed = new ManualResetEventSlim();
+			editor.DocumentChange += (s, e) =>
+			{
+				if (e.ChangeType == DocumentChangeType.Completed)
+					completed.Set();
+			};
+			return completed;
 		}
 
 		public T Get<T>(Action<Action<T>> start)

@@ -1,9 +1,7 @@
 using System;
 using System.Drawing;
-using System.Threading;
 using System.Windows.Forms;
 using HtmlEditorControl;
-using MailClient.Common.UI.Controls.CefWebBrowserEx;
 using Xunit;
 
 namespace MailClient.Tests
@@ -66,11 +64,11 @@ namespace MailClient.Tests
 		{
 			var e = f.Open(x => x.Type("abc"));
 			EditorFixture.Until(() => f.Html(e) == "abc");
-			var loaded = new ManualResetEventSlim();
-			f.Ui(() =>
+			var loaded = f.Ui(() =>
 			{
-				e.DocumentChange += (x, a) => { if (a.ChangeType == DocumentChangeType.Completed) loaded.Set(); };
+				var completed = EditorFixture.Completed(e);
 				e.Load("data:text/html,<p>two</p>");
+				return completed;
 			});
 			Assert.True(loaded.Wait(30000));
 			Assert.Equal("<p>two</p>", f.Html(e));
