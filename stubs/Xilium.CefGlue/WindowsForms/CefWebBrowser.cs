@@ -58,7 +58,8 @@ namespace Xilium.CefGlue.WindowsForms
 			KeyUp += (s, e) => Key("keyUp", e);
 			KeyPress += (s, e) =>
 			{
-				if (!e.Handled && (e.KeyChar >= ' ' || e.KeyChar == '\r'))
+				// A Ctrl+letter key's control character goes too, as CEF's window sends it after the keydown: Chromium drops the char that follows a keydown it handled.
+				if (!e.Handled && (e.KeyChar >= ' ' || e.KeyChar == '\r' || e.KeyChar >= (char)1 && e.KeyChar <= (char)26 && (ModifierKeys & Keys.Control) != 0))
 					Browser?.Call("Input.dispatchKeyEvent", new { type = "char", text = e.KeyChar.ToString(), modifiers = Modifiers(ModifierKeys) });
 			};
 		}
