@@ -2488,7 +2488,7 @@ namespace HtmlEditorControl
 
 		public void ShowImageProperties()
 		{
-			GetImageAttributes(imageProp =>
+			GetImageAttributes(imageProp => BeginInvoke(new MethodInvoker(() =>
 			{
 				using (var form = new FormImageProperties()
 				{
@@ -2503,7 +2503,7 @@ namespace HtmlEditorControl
 						SetImageSize(new Size(form.ImageWidth, form.ImageHeight), form.PreserveProportions, form.EnlargeSmaller);
 					}
 				}
-			});
+			})));
 		}
 
 		public void SetImageSrc(string src)
@@ -2859,6 +2859,7 @@ namespace HtmlEditorControl
 					{
 						MailClient.Common.UI.MessageBox.Show(ex.Message, HtmlEditorControl.Resources.htmleditorcontrol_base.ImageError, MessageBoxButtons.OK,
 							MessageBoxIcon.Error);
+						return;
 					}
 
 				}				 				
