@@ -30,7 +30,6 @@ namespace Xilium.CefGlue
 		}
 
 		public CefFrame GetMainFrame() => frame;
-		public CefFrame GetFocusedFrame() => frame;
 
 		internal Task<JObject> Call(string method, object parameters = null) => CefRuntime.Send(method, parameters, SessionId);
 

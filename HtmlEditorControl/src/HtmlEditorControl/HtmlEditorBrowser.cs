@@ -350,23 +350,23 @@ namespace HtmlEditorControl
 						{
 							// Index 7 is the getImage() result; when an image is selected, the
 							// style flags below are forced to false.
-							var isEmptyPragraph = arr.GetBool(7);
+							var imageSelected = arr.GetBool(7);
 
 							var name = arr.GetString(0) ?? string.Empty;
 
 							var size = arr.GetString(1) ?? string.Empty;
 
-							bool bold = !isEmptyPragraph && arr.GetBool(2);
-							bool italic = !isEmptyPragraph && arr.GetBool(3);
-							bool underline = !isEmptyPragraph && arr.GetBool(4);
+							bool bold = !imageSelected && arr.GetBool(2);
+							bool italic = !imageSelected && arr.GetBool(3);
+							bool underline = !imageSelected && arr.GetBool(4);
 
 							var emSize = arr.GetString(5) ?? string.Empty;
 
 
 							GraphicsUnit unit = GraphicsUnit.Point;
-							bool strikeout = !isEmptyPragraph && arr.GetBool(8);
-							bool subscript = !isEmptyPragraph && arr.GetBool(9);
-							bool superscript = !isEmptyPragraph && arr.GetBool(10);
+							bool strikeout = !imageSelected && arr.GetBool(8);
+							bool subscript = !imageSelected && arr.GetBool(9);
+							bool superscript = !imageSelected && arr.GetBool(10);
 
 							// A computed size in a unit other than px or pt leaves emSizeNum at 0
 							// and the unit at Point.
@@ -497,7 +497,7 @@ namespace HtmlEditorControl
 
 		public void GetWordAt(Point p, bool moveCaret, bool selectWord, bool preserveSelectionAtPoint, StringDelegate callback)
 		{
-			string jrFunction =
+			string javaScript =
 				@"
 			var word = null;
 			var selection = document.getSelection();
@@ -529,7 +529,7 @@ namespace HtmlEditorControl
 			";
 
 
-			EvaluateJavaScript(jrFunction,
+			EvaluateJavaScript(javaScript,
 				message =>
 				{
 					using (var args = message.Arguments)
@@ -787,8 +787,8 @@ namespace HtmlEditorControl
 		{
 			using (var args = message.Arguments)
 			{
-				string jfunction = args.GetString(0);
-				switch (jfunction)
+				string functionName = args.GetString(0);
+				switch (functionName)
 				{
 					case "selectionChange":
 						if (SelectionChanged != null)
@@ -1512,8 +1512,6 @@ namespace HtmlEditorControl
 		public void Cut()
 		{
 			if (Browser == null) return;
-			// The return value is unused.
-			Browser.GetFocusedFrame();
 
 			// get selected html and text, and put it in clipboard
 
@@ -1581,8 +1579,8 @@ namespace HtmlEditorControl
 				// paste it as is
 				if (Browser != null)
 				{
-					var focusedFrame = Browser.GetMainFrame();
-					focusedFrame.Paste();
+					var mainFrame = Browser.GetMainFrame();
+					mainFrame.Paste();
 				}
 
 				return;
@@ -1622,8 +1620,8 @@ namespace HtmlEditorControl
 			if (Browser != null)
 			{
 				// paste it
-				var focusedFrame = Browser.GetMainFrame();
-				focusedFrame.Paste();
+				var mainFrame = Browser.GetMainFrame();
+				mainFrame.Paste();
 			}
 
 			ExecuteJavaScriptWithTest("setLinksCallbacks()");
@@ -1675,8 +1673,8 @@ namespace HtmlEditorControl
 		{
 			if (Browser != null)
 			{
-				var focusedFrame = Browser.GetMainFrame();
-				focusedFrame.Undo();
+				var mainFrame = Browser.GetMainFrame();
+				mainFrame.Undo();
 
                 ExecuteJavaScript("scrollToSelectionElement();");
 			}
@@ -1686,8 +1684,8 @@ namespace HtmlEditorControl
 		{
 			if (Browser != null)
 			{
-				var focusedFrame = Browser.GetMainFrame();
-				focusedFrame.Redo();
+				var mainFrame = Browser.GetMainFrame();
+				mainFrame.Redo();
 
                 ExecuteJavaScript("scrollToSelectionElement();");
 			}
@@ -2426,10 +2424,10 @@ namespace HtmlEditorControl
 		{
 			string javascript =
 				"if (selectedElm != null && selectedElm.tagName == 'IMG') { selectedElm.src; } else { '' };";
-			const string javascript2 =
+			const string altScript =
 				"if (selectedElm != null && selectedElm.tagName == 'IMG') { selectedElm.alt; } else { '' };";
 
-			EvaluateJavaScript(new[] { javascript, javascript2 },
+			EvaluateJavaScript(new[] { javascript, altScript },
 				message =>
 				{
 					using (var args = message.Arguments)
