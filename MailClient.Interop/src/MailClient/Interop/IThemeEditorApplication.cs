@@ -16,11 +16,11 @@ public interface IThemeEditorApplication
 /// <summary>
 /// Wrapper class of communication with another theme editor process.
 /// </summary>
-internal class CoreEventClient : IThemeEditorApplication
+internal class ThemeEditorApplicationClient : IThemeEditorApplication
 {
     private readonly IpcServiceClient<IThemeEditorApplication> clientConnection;
 
-    public CoreEventClient(IpcServiceClient<IThemeEditorApplication> clientConnection)
+    public ThemeEditorApplicationClient(IpcServiceClient<IThemeEditorApplication> clientConnection)
     {
         this.clientConnection = clientConnection;
     }

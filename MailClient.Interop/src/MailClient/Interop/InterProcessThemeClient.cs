@@ -68,7 +68,7 @@ public class InterProcessThemeClient
             clientConnection.ConnectToServer();
             // The returned wrapper takes over the connection, and each call on it goes to the
             // other process.
-            return new CoreEventClient(clientConnection);
+            return new ThemeEditorApplicationClient(clientConnection);
         }
         catch (TimeoutException)
         {
